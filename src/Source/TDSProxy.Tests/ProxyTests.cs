@@ -77,14 +77,30 @@ namespace TDSProxy
         }
 
         [Fact]
-        public void ServiceDetailsAreCachedForTheProcess()
+        public void ServiceDetailsAreCachedPerSession()
         {
             ServiceParams sp = APIHelper.getServiceDetailsFromSessionID(FirstSession);
             Assert.Equal("sa_reports", sp.Service_Username);
             Assert.Equal("Rep0rts!", sp.Service_Password);
             Assert.Equal("SQLPROD01", sp.Service_Server_Name);
+            Assert.Same(sp, APIHelper.getServiceDetailsFromSessionID(FirstSession));
 
-            Assert.Equal("SQLPROD01", APIHelper.getServiceDetailsFromSessionID("a1b2c3d4-0002").Service_Server_Name);
+            Assert.Equal("sa_billing", APIHelper.getServiceDetailsFromSessionID("a1b2c3d4-0002").Service_Username);
+            Assert.ThrowsAny<Exception>(() => APIHelper.getServiceDetailsFromSessionID("unknown"));
+            Assert.Equal("SQLPROD02", APIHelper.getServiceDetailsFromSessionID("a1b2c3d4-0002").Service_Server_Name);
+        }
+
+        [Fact]
+        public void LoggersForOneInstanceKeepItsNameApart()
+        {
+            string logFile = Path.GetTempFileName();
+            var first = new LogHelper(logFile, "SQLPROD01");
+            var second = new LogHelper(logFile, "SQLPROD01");
+            Assert.StartsWith("SQLPROD01", first.logger.Logger.Repository.Name);
+            Assert.NotEqual(first.logger.Logger.Repository.Name, second.logger.Logger.Repository.Name);
+            first.Close();
+            second.Close();
+            File.Delete(logFile);
         }
 
         [Fact]

@@ -38,13 +38,14 @@ namespace TDSProxy
 
         public static ServiceParams getServiceDetailsFromSessionID(string sessionID)
         {
-            if (flag == 1)
+            if (flag == 1 && sessionID == spSessionID)
             {
                 return sp;
             }
 
             APIHelper obj = new APIHelper();
             string token = obj.getToken();
+            flag = 0;
             sp = new ServiceParams();
 
             var client = new RestClient(obj.APIUrl + "api/ServiceDetails/GetServiceDetailsFromSession");
@@ -66,6 +67,7 @@ namespace TDSProxy
             sp.Service_Server_Name = json["Result"]["InstanceName"].ToString();
 
             flag = 1;
+            spSessionID = sessionID;
 
             return sp;
 
@@ -95,6 +97,7 @@ namespace TDSProxy
 
         private static int flag = 0;
         private static ServiceParams sp;
+        private static string spSessionID;
         private string APIUrl;
         private string APIUsername;
         private string APIPassword;

@@ -18,7 +18,7 @@ namespace TDSProxy
         /// </summary>
         public LogHelper(string FilePath, string instanceName)
         {
-            instanceName = DateTime.UtcNow.ToFileTimeUtc().ToString();
+            instanceName += Guid.NewGuid().ToString("N");
 
             filter.LevelToMatch = Level.All;
             filter.ActivateOptions();
