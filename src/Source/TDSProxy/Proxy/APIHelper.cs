@@ -53,7 +53,6 @@ namespace TDSProxy
             var request = new RestRequest(Method.POST);
             request.AddHeader("Content-Type", "application/json");
             request.AddHeader("Authorization", "bearer " + token);
-            request.AddHeader("Cookie", "ASP.NET_SessionId=<session-id>");
 
             var body = @"{
 	""ServiceSessionId"":" + JsonConvert.ToString(sessionID) + @"
@@ -86,7 +85,6 @@ namespace TDSProxy
             var request = new RestRequest(Method.POST);
             request.AddHeader("Content-Type", "application/json");
             request.AddHeader("Authorization", "bearer " + token);
-            request.AddHeader("Cookie", "ASP.NET_SessionId=<session-id>");
             var body = @"{""ServiceSessionId"":" + JsonConvert.ToString(sessionID) + @",""CommandResponse"":""Executed Successfully, logging for Database Packet Capturing"",""CommandType"":" + JsonConvert.ToString(message) + @"}";
             request.AddParameter("application/json", body, ParameterType.RequestBody);
             var response = client.Execute(request);
